@@ -204,8 +204,8 @@ namespace Utils
 
                     SelectedItems = null;
 
-                    var ownerWidnow = owner != null ? owner.Handle : Process.GetCurrentProcess().MainWindowHandle;
-                    var res = dialog.Show(ownerWidnow);                        // show dialog
+                    var ownerWindow = owner != null ? owner.Handle : Process.GetCurrentProcess().MainWindowHandle;
+                    var res = dialog.Show(ownerWindow);                        // show dialog
                     if (res == NativeMethods.S_OK)
                     {
                         var selectedItems = GetSelectedItems(dialog);
