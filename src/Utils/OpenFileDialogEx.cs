@@ -76,14 +76,14 @@ namespace Utils
                 {
                     NativeMethods.IShellItem shellItem;
                     var result = NativeMethods.SHCreateItemFromParsingName(InitialFolder, IntPtr.Zero, ref guid, out shellItem);
-                    if (result == 0) dialog.SetFolder(shellItem);           // init initial folder
+                    if (result == NativeMethods.S_OK) dialog.SetFolder(shellItem);           // init initial folder
                 }
 
                 if (DefaultFolder != null)
                 {
                     NativeMethods.IShellItem shellItem;
                     var result = NativeMethods.SHCreateItemFromParsingName(DefaultFolder, IntPtr.Zero, ref guid, out shellItem);
-                    if (result == 0) dialog.SetDefaultFolder(shellItem);    // init default folder (if initial folder is empty)
+                    if (result == NativeMethods.S_OK) dialog.SetDefaultFolder(shellItem);    // init default folder (if initial folder is empty)
                 }
             }
             catch (Exception ex)
@@ -140,7 +140,7 @@ namespace Utils
                             var guid = new Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE");
                             NativeMethods.IShellItem shellItem;
                             var result = NativeMethods.SHCreateItemFromParsingName(parentFolder.FullName, IntPtr.Zero, ref guid, out shellItem);
-                            if (result == 0) dialog.SetFolder(shellItem);
+                            if (result == NativeMethods.S_OK) dialog.SetFolder(shellItem);
                         }
                     }
                 }
