@@ -9,8 +9,7 @@ namespace Utils
     {
         public static string ToPlainString(this SecureString secureStr)
         {
-            var plainStr = new NetworkCredential(string.Empty, secureStr).Password;
-            return plainStr;
+            return new NetworkCredential(string.Empty, secureStr).Password;
         }
 
         public static SecureString ToSecureString(this string plainStr)
